@@ -28,6 +28,11 @@ namespace IPDetector1
                 // Failures such as an unresolvable host name are treated the same as no reply.
                 return false;
             }
+            catch (System.Net.Sockets.SocketException)
+            {
+                // Mono throws a failed host lookup unwrapped; it is no reply either.
+                return false;
+            }
 
             if (Reply != null)
                 {
