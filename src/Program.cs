@@ -15,6 +15,11 @@ namespace IPDetector1
 
         private static bool PingStatus(string Ipaddress)
         {
+            // An empty address names no host, so it is no reply.
+            if (Ipaddress.Trim().Equals(string.Empty))
+            {
+                return false;
+            }
             System.Net.NetworkInformation.Ping ping = new System.Net.NetworkInformation.Ping();
             System.Net.NetworkInformation.PingReply Reply;
             try
@@ -32,6 +37,10 @@ namespace IPDetector1
             {
                 // Mono throws a failed host lookup unwrapped; it is no reply either.
                 return false;
+            }
+            finally
+            {
+                ping.Dispose();
             }
 
             if (Reply != null)
@@ -77,7 +86,7 @@ namespace IPDetector1
                         // Entries are kept trimmed and lower-cased. Blanks, duplicates and any
                         // entry equal to the public address are dropped, so the public address is
                         // never pinged as an internal server.
-                        if (!tmpIP.Equals(string.Empty) && !((program.publicIP.ToLower().Trim()).Equals(tmpIP.ToLower().Trim()))
+                        if (!tmpIP.Trim().Equals(string.Empty) && !((program.publicIP.ToLower().Trim()).Equals(tmpIP.ToLower().Trim()))
                             && !program.IPs.Contains(tmpIP.ToLower().Trim()))
                         { program.IPs.Add(tmpIP.ToLower().Trim()); }
                     }
@@ -91,7 +100,7 @@ namespace IPDetector1
                         // tmpIP is reset first so a failed read cannot leave the previous entry's
                         // value behind.
                         tmpIP = program.agentKey.GetValue("DCServerSecIPAddress").ToString();
-                        if (!tmpIP.Equals(string.Empty) && !((program.publicIP.ToLower().Trim()).Equals(tmpIP.ToLower().Trim()))
+                        if (!tmpIP.Trim().Equals(string.Empty) && !((program.publicIP.ToLower().Trim()).Equals(tmpIP.ToLower().Trim()))
                             && !program.IPs.Contains(tmpIP.ToLower().Trim()))
                         { program.IPs.Add(tmpIP.ToLower().Trim()); }
                     }
@@ -100,7 +109,7 @@ namespace IPDetector1
                     {
                         tmpIP = string.Empty;
                         tmpIP = program.agentKey.GetValue("DCServerFlatName").ToString();
-                        if (!tmpIP.Equals(string.Empty) && !((program.publicIP.ToLower().Trim()).Equals(tmpIP.ToLower().Trim()))
+                        if (!tmpIP.Trim().Equals(string.Empty) && !((program.publicIP.ToLower().Trim()).Equals(tmpIP.ToLower().Trim()))
                             && !program.IPs.Contains(tmpIP.ToLower().Trim()))
                         { program.IPs.Add(tmpIP.ToLower().Trim()); }
                     }
@@ -109,7 +118,7 @@ namespace IPDetector1
                     {
                         tmpIP = string.Empty;
                         tmpIP = program.agentKey.GetValue("DCServerName").ToString();
-                        if (!tmpIP.Equals(string.Empty) && !((program.publicIP.ToLower().Trim()).Equals(tmpIP.ToLower().Trim()))
+                        if (!tmpIP.Trim().Equals(string.Empty) && !((program.publicIP.ToLower().Trim()).Equals(tmpIP.ToLower().Trim()))
                             && !program.IPs.Contains(tmpIP.ToLower().Trim()))
                         { program.IPs.Add(tmpIP.ToLower().Trim()); }
                     }
